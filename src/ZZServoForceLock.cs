@@ -136,7 +136,7 @@ namespace ZZServoForceLock
         }
     }
 
-    // ----- 1. EngageServoLock: force the lock when it failed --------------
+    // ----- EngageServoLock: force the lock when it failed --------------
 
     [HarmonyPatch(typeof(BaseServo), "EngageServoLock")]
     static class EngageServoLockPatch
@@ -169,7 +169,7 @@ namespace ZZServoForceLock
         }
     }
 
-    // ----- 2-6. Per-class UpdatePAWUI: keep lock button interactable -------
+    // ----- Per-class UpdatePAWUI: keep lock button interactable -------
 
     [HarmonyPatch(typeof(BaseServo), "UpdatePAWUI")]
     static class UpdatePawUIBasePatch
